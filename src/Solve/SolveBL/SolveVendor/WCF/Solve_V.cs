@@ -1,0 +1,41 @@
+using VAIOCareToolkit.Logger;
+
+namespace SolveBL.SolveWCF
+{
+    /// <summary>
+    /// This class is a WCF service class of Solve BL.
+    /// </summary>
+    public class Solve : ISolveServiceContract
+    {
+        #region ISolveServiceContract Members
+        public bool LaunchProgram(string fileName, string commandLine, string workDirecotry, bool waitExist)
+        {
+            bool bret = true;
+            bret = SolveCommonFunc.LaunchProgram(fileName, commandLine, workDirecotry, waitExist);
+            return bret;
+        }
+        public bool GetPatchesByPriority(int priority,string cultureFolder)
+        {
+           bool bret = false;
+
+           try
+           {
+               
+               SelfHeal.SelfHealClient sc = new SelfHeal.SelfHealClient();
+               sc.SetLanguage(cultureFolder);
+
+               SelfHeal.Patch[] tmpPatchArray = sc.GetPatchesByPriority((SelfHeal.Priority)priority);
+
+               if (tmpPatchArray.Length > 0)
+                   bret = true;
+           }
+           catch
+           {
+           }
+           return bret;
+        }
+
+        #endregion
+
+    }
+}

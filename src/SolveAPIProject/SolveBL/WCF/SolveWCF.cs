@@ -1,0 +1,15 @@
+using System.Security;
+using System.ServiceModel;
+
+namespace SolveBL.SolveWCF
+{
+    [ServiceContract]
+    public interface ISolveServiceContract
+    {
+        [OperationContract]
+        bool LaunchProgram(string fileName, string commandLine, string workDirecotry, bool waitExist);
+        [OperationContract]
+        bool GetPatchesByPriority(int priority,string cultureFolder);
+    }
+
+}
