@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using PELVOVANCareToolkit.BLException;
 using PELVOVANCareToolkit.HighPrivilegeCommonFunc;
 using System.ComponentModel.Composition;
 using SolveAPI;
@@ -11,14 +10,9 @@ using PELVOVANCare.Utilities.VCUtilities;
 using System.IO;
 using System.Security.AccessControl;
 using System.Security.Principal;
-using PELVOVANCare.Utilities.SecurityUtilities;
-using PELVOVANCareToolkit.Tracing;
 using System.Windows;
-using PELVOVANCareToolkit.LOEMInfoMgr;
 using PELVOVANCareToolkit.StateManager;
 using SolveAPI.Entities;
-using PELVOVANCareToolkit.Wmi;
-using PELVOVANCareToolkit.ViewManager;
 
 namespace SolveBL
 {

@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using UpdateCheckAPI;
 using System.IO;
-using PELVOVANCareToolkit.BLException;
 using PELVOVANCare.Utilities.KeyUtilities;
 using System.Globalization;
 using PELVOVANCare.Utilities.VCUtilities;

@@ -1,4 +1,4 @@
-using VAIOCareToolkit.ProgressBar;
+using PELVOVANCareToolkit.ProgressBar;
 
 namespace SolveBL
 {
@@ -24,7 +24,7 @@ namespace SolveBL
 
         public OCAProgressBar()
         {
-            _progressData = VAIOCareToolkit.App.AppCore.ApplicationService.GetInstanceOf<IProgressData>();
+            _progressData = PELVOVANCareToolkit.App.AppCore.ApplicationService.GetInstanceOf<IProgressData>();
         }
 
         /// <summary>

@@ -1,11 +1,10 @@
 using System.ComponentModel.Composition;
-using VAIOCareToolkit.APIs;
-using VAIOCareToolkit.App.AppCore;
-using VAIOCareToolkit.HighPrivilegeCommonFunc;
-using VAIOCareToolkit.Logger;
-using VAIOCareToolkit.Search;
-using VAIOCareToolkit;
-using VAIOCareToolkit.Utility;
+using PELVOVANCareToolkit.APIs;
+using PELVOVANCareToolkit.App;
+using PELVOVANCareToolkit.HighPrivilegeCommonFunc;
+using PELVOVANCareToolkit.Logger;
+using PELVOVANCareToolkit.Search;
+using PELVOVANCareToolkit;
 
 namespace SolveBL
 {

@@ -1,4 +1,4 @@
-using VAIOCareToolkit.Logger;
+using PELVOVANCareToolkit.Logger;
 
 namespace SolveBL.SolveWCF
 {
