@@ -292,7 +292,7 @@ namespace SolveBL
                                             tsList.Add(new TroubleshooterEntity(childNode.GetAttrValue("Link"),
                                                 childNode.GetAttrValue("Link"),
                                                 false,
-                                                "LandingPage|" + childNode.Tag + "|" + childNode.GetAttrValue("URL")));
+                                                "LandingPage|" + childNode.Tag + "|" + temp));
                                         }
                                     }
                                 }
