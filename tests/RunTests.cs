@@ -72,7 +72,7 @@ namespace SolveBL.Tests
 
                 string program = home.WriteSignedProgram("ProgramFiles/Tool/tool.exe");
                 home.Run(new TroubleshooterEntity("Tool", "", false, "prog|" + program + "|one two|" + Path.GetDirectoryName(program)), true);
-                Assert.Equal("one two", File.ReadAllText(home.Path("ProgramFiles/Tool/ran.txt")).Trim());
+                Assert.Contains("tool.exe one two", File.ReadAllText(home.Path("ran.txt")));
 
                 home.Set("AuditMode", "true");
                 File.Delete(home.Path("registry.txt"));

@@ -42,6 +42,7 @@ namespace SolveBL.Tests
             CopyFolder(data + "DTD", Folder + "DTD");
             CopyFolder(data + "ProgramFiles", Folder + "ProgramFiles");
             File.Copy(data + "settings.txt", Folder + "settings.txt");
+            Directory.CreateDirectory(Folder + "ProgramData/PELVOVANCare");
             Environment.SetEnvironmentVariable("PELVOVANCARE_HOME", Folder);
             Console.SetOut(TextWriter.Synchronized(_output));
 
@@ -101,7 +102,7 @@ namespace SolveBL.Tests
         }
 
         /// <summary>
-        /// A copy of a small Authenticode-signed program that appends its arguments to ran.txt beside it.
+        /// A copy of a small Authenticode-signed program that appends its path and arguments to the home's ran.txt.
         /// </summary>
         public string WriteSignedProgram(string relative)
         {
@@ -112,7 +113,7 @@ namespace SolveBL.Tests
                 string exe = System.IO.Path.Combine(folder, "program.exe");
                 CompilerParameters parameters = new CompilerParameters { GenerateExecutable = true, OutputAssembly = exe };
                 CompilerResults results = new CSharpCodeProvider().CompileAssemblyFromSource(parameters,
-                    "class P { static int Main(string[] a) { System.IO.File.AppendAllText(System.AppDomain.CurrentDomain.BaseDirectory + \"ran.txt\", string.Join(\" \", a) + \"\\n\"); return 0; } }");
+                    "class P { static int Main(string[] a) { System.IO.File.AppendAllText(System.Environment.GetEnvironmentVariable(\"PELVOVANCARE_HOME\") + \"ran.txt\", typeof(P).Assembly.Location + \" \" + string.Join(\" \", a) + \"\\n\"); return 0; } }");
                 Assert.Empty(results.Errors);
                 Tool(folder, "makecert", "-n CN=Test -sv key.pvk cert.cer");
                 Tool(folder, "cert2spc", "cert.cer cert.spc");
