@@ -57,7 +57,7 @@ namespace SolveExample
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine("error: " + ex);
+                    Console.WriteLine("error: " + ex.Message);
                 }
             }
             _idle.WaitOne(TimeSpan.FromMinutes(2));
