@@ -64,10 +64,7 @@ namespace SolveBL.Tests
                 try
                 {
                     Assert.Null(search.Search("  "));
-                    for (int i = 0; i < 50 && !File.Exists(home.Path("ran.txt")); i++)
-                    {
-                        System.Threading.Thread.Sleep(100);
-                    }
+                    TestHome.WaitFor(() => File.Exists(home.Path("ran.txt")));
                     Assert.Equal("helppane -home", File.ReadAllText(home.Path("ran.txt")).Trim());
                 }
                 finally

@@ -25,7 +25,7 @@ namespace SolveBL.Tests
 
                 home.Solve.UpdateOCAFiles();
 
-                Assert.True(WaitFor(() => File.ReadAllText(home.Path("registry.txt")).Contains(DateTime.Now.ToString("yyyy/MM/dd"))));
+                Assert.True(TestHome.WaitFor(() => File.ReadAllText(home.Path("registry.txt")).Contains(DateTime.Now.ToString("yyyy/MM/dd"))));
                 Assert.Equal("Bluetooth", home.Entities("Network")[0].Name);
             }
         }
@@ -48,7 +48,7 @@ namespace SolveBL.Tests
 
                 home.Set("AuditMode", "true");
                 home.Solve.UpdateOCAFiles();
-                Assert.True(WaitFor(() => server.Requests.Count == 1 && File.Exists(home.Path("ProgramData/PELVOVANCare/OCA.xml"))));
+                Assert.True(TestHome.WaitFor(() => server.Requests.Count == 1 && File.Exists(home.Path("ProgramData/PELVOVANCare/OCA.xml"))));
                 Thread.Sleep(500);
                 home.Solve.UpdateOCAFiles();
                 Thread.Sleep(1000);
@@ -152,7 +152,7 @@ namespace SolveBL.Tests
 
                 home.WriteSignedProgram("ProgramFiles/PELVOVANCare/FDR/FlightDataRecorder.exe");
                 home.Solve.RunFlightDataRecorder();
-                Assert.True(WaitFor(() => File.Exists(home.Path("ran.txt")) && File.ReadAllText(home.Path("ran.txt")).Contains("FlightDataRecorder.exe")));
+                Assert.True(TestHome.WaitFor(() => File.Exists(home.Path("ran.txt")) && File.ReadAllText(home.Path("ran.txt")).Contains("FlightDataRecorder.exe")));
                 Assert.True(Directory.Exists(home.Path("ProgramData/PELVOVANCare/FDR")));
             }
         }
@@ -176,15 +176,6 @@ namespace SolveBL.Tests
             return "<Contacts><Section Key=\"OnTheWeb\"><Item Id=\"Web\"><Image Value=\"" + image + "\" /><Url Value=\"" + TestHome.Encrypt(supportUrl) + "\" /></Item></Section>"
                 + (manualUrl == null ? string.Empty : "<Section Key=\"MyPELVOVAN\"><Item Id=\"Manual\"><Url Value=\"" + TestHome.Encrypt(manualUrl) + "\" /></Item></Section>")
                 + "</Contacts>";
-        }
-
-        private static bool WaitFor(Func<bool> condition)
-        {
-            for (int i = 0; i < 100 && !condition(); i++)
-            {
-                Thread.Sleep(100);
-            }
-            return condition();
         }
     }
 }

@@ -140,6 +140,15 @@ namespace SolveBL.Tests
             return result;
         }
 
+        public static bool WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++)
+            {
+                Thread.Sleep(100);
+            }
+            return condition();
+        }
+
         public void Dispose()
         {
             Solve.ReleaseMyLock();
