@@ -62,10 +62,9 @@ namespace PELVOVANCareHost
             }
             foreach (string line in File.ReadAllLines(file))
             {
-                int pos = line.IndexOf('=');
-                if (pos > 0 && line.Substring(0, pos).Trim() == key)
+                if (IsLineOf(line, key))
                 {
-                    return line.Substring(pos + 1).Trim();
+                    return line.Substring(line.IndexOf('=') + 1).Trim();
                 }
             }
             return null;
@@ -78,14 +77,19 @@ namespace PELVOVANCareHost
             {
                 foreach (string line in lines)
                 {
-                    int pos = line.IndexOf('=');
-                    if (!(pos > 0 && line.Substring(0, pos).Trim() == key))
+                    if (!IsLineOf(line, key))
                     {
                         writer.WriteLine(line);
                     }
                 }
                 writer.WriteLine(key + "=" + value);
             }
+        }
+
+        private static bool IsLineOf(string line, string key)
+        {
+            int pos = line.IndexOf('=');
+            return pos > 0 && line.Substring(0, pos).Trim() == key;
         }
 
         /// <summary>
