@@ -28,8 +28,11 @@ namespace SolveBL.Tests
                 Assert.Contains("[progress] 100%", home.Output);
                 Assert.Contains("[status] external flag set", home.Output);
                 Assert.Contains("[lock] External taken", home.Output);
+                Assert.Equal(SolveEventArgs.SOLVE_WEB_FAILURE_TRY_LATER, result.SolveResult);
+
+                server.Files["/patches/signed.exe"] = File.ReadAllBytes(home.WriteSignedProgram("signed.exe"));
                 // Mono's WCF client throws in SolveAdminProxy.WaitForEvent; OnCompletedDownload swallows it.
-                Assert.Equal(SolveEventArgs.SOLVE_SUCESS, result.SolveResult);
+                Assert.Equal(SolveEventArgs.SOLVE_SUCESS, home.Run(Advisor("signed.exe")).SolveResult);
             }
         }
 
@@ -82,6 +85,7 @@ namespace SolveBL.Tests
                 server.Files["/wifi-fix.msi"] = new byte[2000000];
                 server.ChunkDelay = 100;
                 ProgressData progress = (ProgressData)home.Container.GetExportedValue<IProgressData>();
+                string description = null;
                 new Thread(() =>
                 {
                     while (!progress.IsVisible)
@@ -90,12 +94,14 @@ namespace SolveBL.Tests
                     }
                     Thread.Sleep(300);
                     progress.Cancel();
+                    description = progress.Description;
                 }) { IsBackground = true }.Start();
 
                 SolveEventArgs result = home.Run(Advisor(server.Url + "wifi-fix.msi"));
 
                 Assert.Equal(SolveEventArgs.SOLVE_WEB_USER_CANCEL, result.SolveResult);
-                Assert.Contains("Cancelling the download...", progress.Description);
+                TestHome.WaitFor(() => description != null);
+                Assert.Contains("Cancelling the download...", description);
                 Assert.False(File.Exists(home.Path(Patch)));
                 Assert.False(Directory.Exists(home.Path("ProgramData/PELVOVANCare/Update/wifi-fix")));
             }

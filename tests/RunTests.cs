@@ -84,6 +84,22 @@ namespace SolveBL.Tests
         }
 
         [Fact]
+        public void ARunRefusedTheExternalLockLeavesLaterRunsFree()
+        {
+            using (TestHome home = new TestHome())
+            {
+                AppCore.StateManager.RequestLock(this, LockType.External);
+                bool completed = false;
+                home.Solve.ExecuteTroubleshooterAsync(new TroubleshooterEntity("Found", "", false, "text|x"), (sender, e) => completed = true, false);
+                Assert.True(TestHome.WaitFor(() => home.Output.Contains("[status] external flag cleared")));
+                Assert.False(completed);
+                AppCore.StateManager.ReleaseLock(LockType.External);
+
+                Assert.Equal(SolveEventArgs.SOLVE_SUCESS_SHOW_MESSAGE, home.Run(new TroubleshooterEntity("Found", "", false, "text|x")).SolveResult);
+            }
+        }
+
+        [Fact]
         public void NotListedOffersTheCommonAdvisorsAndKeepsTheLock()
         {
             using (TestHome home = new TestHome())

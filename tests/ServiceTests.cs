@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using PELVOVANCareToolkit.App;
 using PELVOVANCareToolkit.Plugins;
 using PELVOVANCareToolkit.Search;
@@ -40,6 +41,8 @@ namespace SolveBL.Tests
                 Assert.True(service.LaunchProgram(program, "now", string.Empty, true));
                 Assert.Contains("tool.exe now", File.ReadAllText(home.Path("ran.txt")));
                 Assert.False(service.LaunchProgram(home.Path("ProgramFiles/Tool/gone.exe"), string.Empty, string.Empty, true));
+                Task<bool> chatty = Task.Run(() => service.LaunchProgram("/bin/sh", "-c \"head -c 200000 /dev/zero\"", string.Empty, true));
+                Assert.True(chatty.Wait(30000) && chatty.Result);
 
                 Assert.False(service.GetPatchesByPriority(0, "en-US"));
                 home.Set("SelfHealCatalog", home.Write("ProgramData/PELVOVANCare/SelfHealCatalog.xml",
@@ -64,7 +67,7 @@ namespace SolveBL.Tests
                 try
                 {
                     Assert.Null(search.Search("  "));
-                    TestHome.WaitFor(() => File.Exists(home.Path("ran.txt")));
+                    TestHome.WaitFor(() => File.Exists(home.Path("ran.txt")) && File.ReadAllText(home.Path("ran.txt")).Contains("-home"));
                     Assert.Equal("helppane -home", File.ReadAllText(home.Path("ran.txt")).Trim());
                 }
                 finally
@@ -88,6 +91,8 @@ namespace SolveBL.Tests
             using (TestHome home = new TestHome())
             {
                 Assert.Equal(3, SolveCommonFunc.GetEixtCodeFromProgram("/bin/sh", "-c \"exit 3\"", string.Empty, true));
+                Task<int> chatty = Task.Run(() => SolveCommonFunc.GetEixtCodeFromProgram("/bin/sh", "-c \"head -c 200000 /dev/zero; exit 4\"", string.Empty, true));
+                Assert.True(chatty.Wait(30000) && chatty.Result == 4);
                 Assert.Equal(0, SolveCommonFunc.GetEixtCodeFromProgram("/bin/sh", "-c \"exit 3\"", string.Empty, false));
                 Assert.Equal(0, SolveCommonFunc.GetEixtCodeFromProgram(home.Path("gone"), string.Empty, string.Empty, true));
 

@@ -123,10 +123,15 @@ namespace SolveBL
                                         onComplete(this, solveResult);
                                     }
                                 }
+                                else
+                                {
+                                    _ExecuteThread = null;
+                                }
                                 
                             }
                             catch
                             {
+                                _ExecuteThread = null;
                             }
                             finally
                             {

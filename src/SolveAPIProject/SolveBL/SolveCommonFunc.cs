@@ -105,6 +105,7 @@ namespace SolveBL
                 procStartinfo.WindowStyle = ProcessWindowStyle.Hidden;
                 myProc.StartInfo = procStartinfo;
                 myProc.Start();
+                myProc.BeginOutputReadLine();
                 if (waitforWindow)
                 {
                     myProc.WaitForExit();
@@ -140,6 +141,7 @@ namespace SolveBL
                 procStartinfo.WindowStyle = ProcessWindowStyle.Hidden;
                 myProc.StartInfo = procStartinfo;
                 myProc.Start();
+                myProc.BeginOutputReadLine();
                 if (waitforWindow)
                 {
                     myProc.WaitForExit();

@@ -1983,9 +1983,10 @@ namespace SolveBL
 
                 if (result == (int)DownLoadResult.NoError)
                 {
-                    if ((string.IsNullOrEmpty(_patchInfo.FileCrc))
+                    if (VCCommonFunc.Instance.VerifyDigitalSignature(patchFile)
+                        && ((string.IsNullOrEmpty(_patchInfo.FileCrc))
                         || ((!string.IsNullOrEmpty(_patchInfo.FileCrc))
-                        && (SolveCommonFunc.IsCRCSame(patchFile, _patchInfo.FileCrc))))
+                        && (SolveCommonFunc.IsCRCSame(patchFile, _patchInfo.FileCrc)))))
                     {
                         if (InstallOCAPatch(patchFile, ref _solveResult))
                         {
