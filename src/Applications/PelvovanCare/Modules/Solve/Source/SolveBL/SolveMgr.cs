@@ -306,12 +306,12 @@ namespace SolveBL
         public void LoadItemsFromExtraExe(List<TroubleshooterEntity> tsList, TroubleshooterCategory category)
         {
             if (category.Name.Equals("Touch") &&
-                File.Exists(Constants.TOUCH_CALIBRATION_FILE_PATH + "CalibG4.exe"))
+                File.Exists(Constants.TOUCH_CALIBRATION_FILE_PATH + Constants.TOUCH_CALIBRATION_FILE_NAME))
             {
                 tsList.Add(new TroubleshooterEntity((string)_localization.GetLocalizedResource("", "07.00_Section_7"),
                 (string)_localization.GetLocalizedResource("", "07.00_Section_7"),
                 true,
-                "ExtraExe|" + Constants.TOUCH_CALIBRATION_FILE_PATH + "CalibG4.exe"));
+                "ExtraExe|" + Constants.TOUCH_CALIBRATION_FILE_PATH + Constants.TOUCH_CALIBRATION_FILE_NAME));
             }
         }
 
@@ -346,7 +346,7 @@ namespace SolveBL
 
         public void LoadItemNotListHere(List<TroubleshooterEntity> tsList, TroubleshooterCategory category)
         {
-            string strNotList = _localization.GetLocalizedResource<string>("SolveBL", "_07.01_Troubleshooters_9");
+            string strNotList = _localization.GetLocalizedResource<string>(Constants.PLUGIN_BL_NAME, "_07.01_Troubleshooters_9");
             tsList.Add(new TroubleshooterEntity(strNotList, strNotList, false, "NoListed|" + category.Name));
         }
 
@@ -435,9 +435,9 @@ namespace SolveBL
         {
             int result = SolveEventArgs.SOLVE_SUCESS;
 
-            if (queryString.ToLowerInvariant().IndexOf("CalibG4.exe".ToLowerInvariant()) > -1)
+            if (queryString.ToLowerInvariant().IndexOf(Constants.TOUCH_CALIBRATION_FILE_NAME.ToLowerInvariant()) > -1)
             {
-                if (!File.Exists(Constants.TOUCH_CALIBRATION_FILE_PATH + "CalibG4.exe"))
+                if (!File.Exists(Constants.TOUCH_CALIBRATION_FILE_PATH + Constants.TOUCH_CALIBRATION_FILE_NAME))
                 {
                     AppCore.UIDispatcher.Invoke((Action)(() =>
                    {
@@ -450,7 +450,7 @@ namespace SolveBL
 
                 Process process = new Process();
 
-                ProcessStartInfo startInfo = new ProcessStartInfo("CalibG4.exe");
+                ProcessStartInfo startInfo = new ProcessStartInfo(Constants.TOUCH_CALIBRATION_FILE_NAME);
 
                 if (RequiresElevation)
                 {
@@ -810,8 +810,8 @@ namespace SolveBL
                     if ((postRunOptionsList.Count == 0) && (null != _localization) && (!action.StartsWith("LandingPage")))
                     {
                         postRunOptionsList.Add(new TroubleshooterEntity(
-                            _localization.GetLocalizedResource<string>("SolveBL", "_07.01_Troubleshooters_10"),
-                            _localization.GetLocalizedResource<string>("SolveBL", "_07.01_Troubleshooters_11"),
+                            _localization.GetLocalizedResource<string>(Constants.PLUGIN_BL_NAME, "_07.01_Troubleshooters_10"),
+                            _localization.GetLocalizedResource<string>(Constants.PLUGIN_BL_NAME, "_07.01_Troubleshooters_11"),
                             false,
                             ""));
                     }
@@ -1667,7 +1667,7 @@ namespace SolveBL
                         {
                             if (null != _progressBar)
                             {
-                                _progressBar.StartProgressBar(string.Empty, _localization.GetLocalizedResource<string>("SolveBL", "_07.20_Text_1"), this);
+                                _progressBar.StartProgressBar(string.Empty, _localization.GetLocalizedResource<string>(Constants.PLUGIN_BL_NAME, "_07.20_Text_1"), this);
                             }
 
                             title = string.IsNullOrEmpty(title) ? fileTitle : title;
@@ -1795,23 +1795,23 @@ namespace SolveBL
             {
                 if (configMgr.IsFeatureAvailable("Backstage"))
                 {
-                    category = _localization.GetLocalizedResource("SolveBL", "_07.01_Troubleshooters_1").ToString();
-                    description = _localization.GetLocalizedResource("SolveBL", "_07.01_Troubleshooters_2").ToString();
-                    url = configManager.GetConfig("Solve", "BackstageWebsite", null);
+                    category = _localization.GetLocalizedResource(Constants.PLUGIN_BL_NAME, "_07.01_Troubleshooters_1").ToString();
+                    description = _localization.GetLocalizedResource(Constants.PLUGIN_BL_NAME, "_07.01_Troubleshooters_2").ToString();
+                    url = configManager.GetConfig(Constants.PLUGIN_NAME, Constants.KEY_NAME_BACKSTAGE_WEBSITE, null);
                     url = "web|" + url.Replace("*model*", modelAgent);
 
                     commAdvisors.Add(new TroubleshooterEntity(category, description, false, url));
                 }
 
-                category = _localization.GetLocalizedResource("SolveBL", "_07.01_Troubleshooters_5").ToString();
-                description = _localization.GetLocalizedResource("SolveBL", "_07.01_Troubleshooters_6").ToString();
-                url = configManager.GetConfig("Solve", "eSupport", null);
+                category = _localization.GetLocalizedResource(Constants.PLUGIN_BL_NAME, "_07.01_Troubleshooters_5").ToString();
+                description = _localization.GetLocalizedResource(Constants.PLUGIN_BL_NAME, "_07.01_Troubleshooters_6").ToString();
+                url = configManager.GetConfig(Constants.PLUGIN_NAME, Constants.KEY_NAME_ESUPPORT, null);
                 url = "web|" + url.Replace("*model*", modelAgent).Replace("*searchString*", eSupportParam);
 
                 commAdvisors.Add(new TroubleshooterEntity(category, description, false, url));
 
-                category = _localization.GetLocalizedResource("SolveBL", "_07.01_Troubleshooters_3").ToString();
-                description = _localization.GetLocalizedResource("SolveBL", "_07.01_Troubleshooters_4").ToString();
+                category = _localization.GetLocalizedResource(Constants.PLUGIN_BL_NAME, "_07.01_Troubleshooters_3").ToString();
+                description = _localization.GetLocalizedResource(Constants.PLUGIN_BL_NAME, "_07.01_Troubleshooters_4").ToString();
                 url = string.Empty;
                 url = "help|" + helpParam;
 
@@ -1951,14 +1951,14 @@ namespace SolveBL
         {
             string title = string.Empty;
             DownloadingInfo info = e.DownloadingInfo;
-            title = (null != _localization) ? _localization.GetLocalizedResource("SolveBL", "_07.20_Text_1").ToString() : string.Empty;
+            title = (null != _localization) ? _localization.GetLocalizedResource(Constants.PLUGIN_BL_NAME, "_07.20_Text_1").ToString() : string.Empty;
             _progressBar.IncreaseProgress(Convert.ToInt32(info.DownloadedBytes * 1.0 / info.TotalBytes * 100), string.Empty, title);
 
         }
 
         public void DoCancel()
         {
-            string cancel = (null != _localization) ? _localization.GetLocalizedResource("SolveBL", "_07.20_Text_2").ToString() : string.Empty;
+            string cancel = (null != _localization) ? _localization.GetLocalizedResource(Constants.PLUGIN_BL_NAME, "_07.20_Text_2").ToString() : string.Empty;
             _progressBar.IncreaseProgress(string.Empty, cancel);
             if (null != _downloadManager)
             {
