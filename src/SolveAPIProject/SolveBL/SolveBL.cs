@@ -54,9 +54,9 @@ namespace SolveBL
                 foreach (TroubleshooterCategory category in categories)
                 {                    
                     CEntityList categoryList = new CEntityList(category.Name, new List<TroubleshooterEntity>());
-                    _solveMgr.LoadItmesFromOCAFile(categoryList.EntityList, category);
-                    _solveMgr.LoadItmesFromDTDFiles(categoryList.EntityList, category);
-                    _solveMgr.LoadItmesFromWindows(categoryList.EntityList, category);
+                    _solveMgr.LoadItemsFromOCAFile(categoryList.EntityList, category);
+                    _solveMgr.LoadItemsFromDTDFiles(categoryList.EntityList, category);
+                    _solveMgr.LoadItemsFromWindows(categoryList.EntityList, category);
                     _solveMgr.LoadItemsLandingPage(categoryList.EntityList, category);
                     _solveMgr.LoadItemsFromExtraExe(categoryList.EntityList, category);
                     _solveMgr.LoadItemNotListHere(categoryList.EntityList, category);
@@ -84,9 +84,9 @@ namespace SolveBL
             }
             if (entityList.Count == 0)
             {
-                _solveMgr.LoadItmesFromOCAFile(entityList, category);
-                _solveMgr.LoadItmesFromDTDFiles(entityList, category);
-                _solveMgr.LoadItmesFromWindows(entityList, category);
+                _solveMgr.LoadItemsFromOCAFile(entityList, category);
+                _solveMgr.LoadItemsFromDTDFiles(entityList, category);
+                _solveMgr.LoadItemsFromWindows(entityList, category);
                 _solveMgr.LoadItemsLandingPage(entityList, category);
                 _solveMgr.LoadItemsFromExtraExe(entityList, category);
                 _solveMgr.LoadItemNotListHere(entityList, category);

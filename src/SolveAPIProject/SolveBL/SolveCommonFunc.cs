@@ -121,7 +121,7 @@ namespace SolveBL
 
         public static int GetEixtCodeFromProgram(string command, string strCmdLine, string startuppath, bool waitforWindow)
         {
-            int eixtCode = 0;
+            int exitCode = 0;
             try
             {
                 Process myProc = new Process();
@@ -145,15 +145,15 @@ namespace SolveBL
                 if (waitforWindow)
                 {
                     myProc.WaitForExit();
-                    eixtCode = myProc.ExitCode;
+                    exitCode = myProc.ExitCode;
                 }
             }
             catch
             {
-                eixtCode = 0;
+                exitCode = 0;
             }
 
-            return eixtCode;
+            return exitCode;
         }
 
         /// <summary>

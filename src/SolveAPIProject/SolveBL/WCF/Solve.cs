@@ -8,10 +8,10 @@ namespace SolveBL.SolveWCF
     public class Solve : ISolveServiceContract
     {
         #region ISolveServiceContract Members
-        public bool LaunchProgram(string fileName, string commandLine, string workDirecotry, bool waitExist)
+        public bool LaunchProgram(string fileName, string commandLine, string workDirectory, bool waitExit)
         {
             bool bret = true;
-            bret = SolveCommonFunc.LaunchProgram(fileName, commandLine, workDirecotry, waitExist);
+            bret = SolveCommonFunc.LaunchProgram(fileName, commandLine, workDirectory, waitExit);
             return bret;
         }
         public bool GetPatchesByPriority(int priority,string cultureFolder)

@@ -14,9 +14,9 @@ namespace SolveBL.SolveWCF
             : base(new NetNamedPipeBinding() { ReceiveTimeout = TimeSpan.MaxValue, SendTimeout = TimeSpan.MaxValue },
                    AbstractWcfHost<Solve, ISolveServiceContract>.EndpointAddress())
         { }
-        public bool LaunchProgram(string fileName, string commandLine, string workDirecotry, bool waitExist)
+        public bool LaunchProgram(string fileName, string commandLine, string workDirectory, bool waitExit)
         {
-            return Channel.LaunchProgram(fileName, commandLine, workDirecotry, waitExist);
+            return Channel.LaunchProgram(fileName, commandLine, workDirectory, waitExit);
         }
         public bool GetPatchesByPriority(int priority, string cultureFolder)
         {

@@ -7,7 +7,7 @@ namespace SolveBL.SolveWCF
     public interface ISolveServiceContract
     {
         [OperationContract]
-        bool LaunchProgram(string fileName, string commandLine, string workDirecotry, bool waitExist);
+        bool LaunchProgram(string fileName, string commandLine, string workDirectory, bool waitExit);
         [OperationContract]
         bool GetPatchesByPriority(int priority,string cultureFolder);
     }

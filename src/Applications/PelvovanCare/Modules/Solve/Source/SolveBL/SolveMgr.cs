@@ -86,7 +86,7 @@ namespace SolveBL
             return categoryList;
         }
 
-        public void LoadItmesFromOCAFile(List<TroubleshooterEntity> tsList, TroubleshooterCategory category)
+        public void LoadItemsFromOCAFile(List<TroubleshooterEntity> tsList, TroubleshooterCategory category)
         {
             bool result = false;
             string xmlFilePath = VCPathManager.OCAFilePath;
@@ -144,7 +144,7 @@ namespace SolveBL
             return;
         }
 
-        public void LoadItmesFromDTDFiles(List<TroubleshooterEntity> tsList, TroubleshooterCategory category)
+        public void LoadItemsFromDTDFiles(List<TroubleshooterEntity> tsList, TroubleshooterCategory category)
         {
             string dtdFilePath = VCPathManager.DtdFolderPath + category.Name;
             bool result = false;
@@ -224,7 +224,7 @@ namespace SolveBL
             }
         }
 
-        public void LoadItmesFromWindows(List<TroubleshooterEntity> tsList, TroubleshooterCategory category)
+        public void LoadItemsFromWindows(List<TroubleshooterEntity> tsList, TroubleshooterCategory category)
         {
             string diagnosticsXML = VCPathManager.DtdFolderPath + "WinDiag.xml";
             OperatingSystem os = Environment.OSVersion;
@@ -511,7 +511,7 @@ namespace SolveBL
 
             string strStartPath = string.Empty;
             string strProgramPath = string.Empty;
-            string strArgruments = string.Empty;
+            string strArguments = string.Empty;
 
             if (strPathArray[1].IndexOf("RunDll32") != -1)
             {
@@ -536,15 +536,15 @@ namespace SolveBL
                             strStartPath = @"c:\windows\System32";
                         }
 
-                        strArgruments = strProgramPath + " " + strPathArray[2];
+                        strArguments = strProgramPath + " " + strPathArray[2];
 
-                        _commonFuncAgent.CreateProcessInConsoleSession(tempFilePath, strArgruments, strStartPath,true);
+                        _commonFuncAgent.CreateProcessInConsoleSession(tempFilePath, strArguments, strStartPath,true);
                     }
                 }
                 else if (strPathArray[1].ToLowerInvariant().IndexOf("vhd.exe") != -1)
                 {
                     strProgramPath = strPathArray[1].Replace("\"", "");
-                    strArgruments = strPathArray[2].Replace("\"", "");
+                    strArguments = strPathArray[2].Replace("\"", "");
 
                     if (!(string.IsNullOrEmpty(strProgramPath)))
                     {
@@ -558,9 +558,9 @@ namespace SolveBL
                             strStartPath = Directory.GetParent(strProgramPath).ToString();
                         }
 
-                        strArgruments = "\"" + strProgramPath + "\"" + " " + strArgruments;
+                        strArguments = "\"" + strProgramPath + "\"" + " " + strArguments;
 
-                        _commonFuncAgent.CreateProcessInConsoleSession(tempFilePath, strArgruments, strStartPath, true);
+                        _commonFuncAgent.CreateProcessInConsoleSession(tempFilePath, strArguments, strStartPath, true);
                     }
                 }
                 else if (strPathArray[1].ToLowerInvariant().IndexOf("msconfig") != -1)
@@ -568,9 +568,9 @@ namespace SolveBL
                     strProgramPath = strPathArray[1].Replace("\"", "");
                     strStartPath = @"c:\windows\System32";
                     strProgramPath = strStartPath + "\\" + strProgramPath + ".exe";
-                    strArgruments = "\"" + strProgramPath + "\" " + strPathArray[2];
+                    strArguments = "\"" + strProgramPath + "\" " + strPathArray[2];
 
-                    _commonFuncAgent.CreateProcessInConsoleSession(tempFilePath, strArgruments, strStartPath, true);
+                    _commonFuncAgent.CreateProcessInConsoleSession(tempFilePath, strArguments, strStartPath, true);
                 }
                 else
                 {
@@ -1326,7 +1326,7 @@ namespace SolveBL
             bool result = false;
             XMLWrapper xmlCategories = null;
             XMLWrapper xmlChild = null;
-            XMLWrapper xmlCateogry = null;
+            XMLWrapper xmlCategory = null;
 
             xmlCategories = Node.GetChildWithTag("Categories");
             if (null != xmlCategories)
@@ -1347,12 +1347,12 @@ namespace SolveBL
                         {
                             for (int j = 0; j < xmlChild.NumChildren; j++)
                             {
-                                xmlCateogry = xmlChild.GetChild(j);
-                                if ((null != xmlCateogry) && (xmlCateogry.GetChildContent("Type") == categoryName))
+                                xmlCategory = xmlChild.GetChild(j);
+                                if ((null != xmlCategory) && (xmlCategory.GetChildContent("Type") == categoryName))
                                 {
                                     result = true;
-                                    strTitle = xmlCateogry.GetChildContent("Title");
-                                    strDesc = xmlCateogry.GetChildContent("Desc");
+                                    strTitle = xmlCategory.GetChildContent("Title");
+                                    strDesc = xmlCategory.GetChildContent("Desc");
                                     break;
                                 }
                             }
@@ -1438,7 +1438,7 @@ namespace SolveBL
                 string resultSrc = System.IO.Path.Combine(scriptPath, strResultFile);
 
                 string strResultEncFile = "Result." + cultureFolder + ".Enc.xml";
-                string resultSrc_2 = System.IO.Path.Combine(scriptPath, strResultEncFile);
+                string resultEncSrc = System.IO.Path.Combine(scriptPath, strResultEncFile);
 
                 // delete result file
                 if (File.Exists(resultSrc))
@@ -1446,9 +1446,9 @@ namespace SolveBL
                     File.Delete(resultSrc);
                 }
 
-                if (File.Exists(resultSrc_2))
+                if (File.Exists(resultEncSrc))
                 {
-                    enResultSrc = resultSrc_2;
+                    enResultSrc = resultEncSrc;
                     enResultDec = resultSrc;
                     decryptResultFile = enResultDec;
                 }
@@ -1847,7 +1847,7 @@ namespace SolveBL
             if (!SolveCommonFunc.IsUACDisableUnderGuestUser())
             {
                 string execProgramFile = patchFilePath;
-                string execArgruments = string.Empty;
+                string execArguments = string.Empty;
 
                 int pos = patchFilePath == null ? 0 : patchFilePath.LastIndexOf('\\');
                 String strPath = patchFilePath.Substring(0, pos);
@@ -1858,7 +1858,7 @@ namespace SolveBL
                     String msiexec = kpm.GetKnownPath(KnownPathManager.PathEnum.System32FolderPath);
 
                     execProgramFile = msiexec + "\\MsiExec.exe";
-                    execArgruments = " /i \"" + patchFilePath + "\"";
+                    execArguments = " /i \"" + patchFilePath + "\"";
                 }
 
                 bool isNamedPipeExist = VCCommonFunc.Instance.OpenVCAdminServic();
@@ -1868,7 +1868,7 @@ namespace SolveBL
                     SolveWCF.SolveAdminProxy clientProxy = new SolveWCF.SolveAdminProxy();
                     if (SolveWCF.SolveAdminProxy.WaitForEvent(ref clientProxy))
                     {
-                        if (clientProxy.LaunchProgram(execProgramFile, execArgruments, strPath, true))
+                        if (clientProxy.LaunchProgram(execProgramFile, execArguments, strPath, true))
                         {
                             retValue = true;
                         }
