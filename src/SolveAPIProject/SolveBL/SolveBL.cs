@@ -102,10 +102,6 @@ namespace SolveBL
             {
                 if (_ExecuteThread == null)
                 {
-                    string className = string.Empty;
-                    string methodName = string.Empty;
-                    string path = string.Empty;
-                    string dtdFileName = string.Empty;
                     lock (_SyncRoot)
                     {
                         _ExecuteThread = new Thread(new ThreadStart(() =>

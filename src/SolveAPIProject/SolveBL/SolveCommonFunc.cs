@@ -92,7 +92,7 @@ namespace SolveBL
                 ProcessStartInfo procStartinfo = new ProcessStartInfo(command);
                 if (startuppath == "")
                 {
-                    procStartinfo.WorkingDirectory = Directory.GetCurrentDirectory().ToString();
+                    procStartinfo.WorkingDirectory = Directory.GetCurrentDirectory();
                 }
                 else
                 {
@@ -128,7 +128,7 @@ namespace SolveBL
                 ProcessStartInfo procStartinfo = new ProcessStartInfo(command);
                 if (startuppath == "")
                 {
-                    procStartinfo.WorkingDirectory = Directory.GetCurrentDirectory().ToString();
+                    procStartinfo.WorkingDirectory = Directory.GetCurrentDirectory();
                 }
                 else
                 {

@@ -10,9 +10,7 @@ namespace SolveBL.SolveWCF
         #region ISolveServiceContract Members
         public bool LaunchProgram(string fileName, string commandLine, string workDirectory, bool waitExit)
         {
-            bool bret = true;
-            bret = SolveCommonFunc.LaunchProgram(fileName, commandLine, workDirectory, waitExit);
-            return bret;
+            return SolveCommonFunc.LaunchProgram(fileName, commandLine, workDirectory, waitExit);
         }
         public bool GetPatchesByPriority(int priority,string cultureFolder)
         {

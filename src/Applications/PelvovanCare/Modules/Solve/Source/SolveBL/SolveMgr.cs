@@ -612,8 +612,7 @@ namespace SolveBL
                 return result;
             }
 
-            String strArgs = scriptPath;
-            MetricsController.LogItem("Troubleshooter", "DTDScript", strArgs.Substring(strArgs.LastIndexOf(@"\") + 1));
+            MetricsController.LogItem("Troubleshooter", "DTDScript", scriptPath.Substring(scriptPath.LastIndexOf(@"\") + 1));
 
             String decryptedResultPath = string.Empty;
             DecryptResultXML(scriptPath, VCCommonFunc.Instance.CultureFolder, ref decryptedResultPath);
@@ -1812,7 +1811,6 @@ namespace SolveBL
 
                 category = _localization.GetLocalizedResource(Constants.PLUGIN_BL_NAME, "_07.01_Troubleshooters_3").ToString();
                 description = _localization.GetLocalizedResource(Constants.PLUGIN_BL_NAME, "_07.01_Troubleshooters_4").ToString();
-                url = string.Empty;
                 url = "help|" + helpParam;
 
                 commAdvisors.Add(new TroubleshooterEntity(category, description, false, url));
