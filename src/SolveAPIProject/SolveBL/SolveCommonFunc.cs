@@ -265,11 +265,11 @@ namespace SolveBL
             
             dir = dir + idx.Replace("DiagPackage.diagpkg","");
 
-            bool bFindAspecificCulture; 
+            bool bFindSpecificCulture; 
             string matchCultureFolder;
             try
             {
-                bFindAspecificCulture = false;
+                bFindSpecificCulture = false;
                 matchCultureFolder = string.Empty;
                 foreach (string folder in Directory.GetDirectories(dir, "??-??"))
                 {
@@ -280,11 +280,11 @@ namespace SolveBL
                     if (folder.Contains(VCCommonFunc.Instance.CultureFolder))
                     {
                         dir = folder;
-                        bFindAspecificCulture = true;
+                        bFindSpecificCulture = true;
                         break;
                     }
                 }
-                if (!bFindAspecificCulture)
+                if (!bFindSpecificCulture)
                 {
                     if (!string.IsNullOrEmpty(matchCultureFolder))
                     {
